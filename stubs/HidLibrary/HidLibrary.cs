@@ -81,11 +81,11 @@ namespace HidLibrary
 
         public string DevicePath { get; }
 
-        public int VendorId { get; }
+        internal int VendorId { get; }
 
-        public int ProductId { get; }
+        internal int ProductId { get; }
 
-        public bool IsConnected { get; private set; } = true;
+        internal bool IsConnected { get; private set; } = true;
 
         public bool IsOpen { get; private set; }
 
