@@ -256,7 +256,7 @@ namespace Intel.GALDETRO.Services.PowerSplitter
 
             if (!hidDevice.WriteReport(CreatePingReport()))
             {
-                return (UInt32)1;
+                return 1;
             }
             else
             {
@@ -269,7 +269,7 @@ namespace Intel.GALDETRO.Services.PowerSplitter
                 {
                     // Return code 2 means a short reply. 1 means the ping write failed. 0 means
                     // state is valid.
-                    return (UInt32)2;
+                    return 2;
                 }
 
                 // Byte 5 of the ping reply is a bitmask with bit n for port n; 0x1F keeps the five
